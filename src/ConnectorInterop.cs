@@ -8,10 +8,12 @@ using WrapperPimpl = RenviliaApplicationDataProviderWrapper.RenviliaApplicationD
 
 internal partial class ConnectorInterop
 {
+	[DllImport("msvcrt.dll", EntryPoint = "free", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void OperatorDelete(void* memory, uint size);
 
+	[DllImport("msvcrt.dll", EntryPoint = "malloc", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void* OperatorNew(uint size);
@@ -301,8 +303,10 @@ internal partial class ConnectorInterop
 		if(_Ptr != null)
 		{
 			DestroyImplContents(_Ptr);
-			// The 12 bytes must match the size the impl object was allocated with.
-			OperatorDelete(_Ptr, 12u);
+			// The size must match the size the impl object was allocated with.
+			OperatorDelete(_Ptr, (uint)sizeof(WrapperPimpl));
+			// Clearing the pointer makes a second release do nothing.
+			t->_Ptr = null;
 		}
 	}
 
@@ -452,10 +456,10 @@ internal partial class ConnectorInterop
 
 	internal static unsafe void* AllocateAligned(uint _Bytes)
 	{
-		// The 35 bytes of padding cover up to 31 bytes of alignment shift plus the stored raw
+		// The 39 bytes of padding cover up to 31 bytes of alignment shift plus the stored 8-byte raw
 		// pointer. The check below catches unsigned wraparound when the request is close to the
 		// 32-bit limit.
-		uint padded = _Bytes + 35u;
+		uint padded = _Bytes + 39u;
 		if(padded <= _Bytes)
 		{
 			ThrowLengthError();
@@ -463,10 +467,10 @@ internal partial class ConnectorInterop
 		void* raw = OperatorNew(padded);
 		if(raw != null)
 		{
-			// Adding 35 and clearing the low five bits gives a 32-byte aligned address that always
-			// leaves at least 4 bytes below it. For example, a raw pointer 0x1004 becomes 0x1020,
-			// leaving 28 bytes of slack.
-			void* aligned = (void*)(((uint)raw + 35u) & 0xFFFFFFE0u);
+			// Adding 39 and clearing the low five bits, at full pointer width, gives a 32-byte aligned
+			// address that always leaves at least 8 bytes below it. For example, a raw pointer 0x1004
+			// becomes 0x1020, leaving 28 bytes of slack.
+			void* aligned = (void*)(((ulong)raw + 39u) & ~31ul);
 			((void**)aligned)[-1] = raw;
 
 			return aligned;
