@@ -75,7 +75,7 @@ internal partial class ConnectorInterop
 
 	internal static unsafe void GetEventSettings(RenviliaApplicationDataProviderWrapper* t, EventInfoVector* events)
 	{
-		InteropConvert(((Enterprise.Ksc.Integration.ConnectorFacadeBase)GetConnectorFacade(&t->m_impl._Ptr->connectorFacade)).GetEventSettings(), events);
+		InteropConvert(GetConnectorFacade(&t->m_impl._Ptr->connectorFacade).GetEventSettings(), events);
 	}
 
 	internal static unsafe bool IsLicenseApplicable(RenviliaApplicationDataProviderWrapper* t, ByteVector* licenseAsByteArray)
