@@ -409,24 +409,19 @@ internal partial class ConnectorInterop
 		const uint _Max = 76695844u;
 		// Growth is by half again. For example, a capacity of 10 becomes 15, unless the requested
 		// size is larger, in which case that size is used.
-		uint _Newcapacity = _Oldcapacity / 2;
+		uint _Increment = _Oldcapacity / 2;
 		// Comparing against _Max minus the increment stops the sum from going past the limit, so
 		// near the top the result is capped at _Max.
-		if(_Oldcapacity > _Max - _Newcapacity)
+		if(_Oldcapacity > _Max - _Increment)
 		{
 			return _Max;
 		}
-		uint _Geometric = _Newcapacity + _Oldcapacity;
-		uint _NonOptimizedNewSize;
+		uint _Geometric = _Increment + _Oldcapacity;
 		if(_Geometric >= _Newsize)
 		{
-			_NonOptimizedNewSize = _Geometric;
+			return _Geometric;
 		}
-		else
-		{
-			_NonOptimizedNewSize = _Newsize;
-		}
-		return _NonOptimizedNewSize;
+		return _Newsize;
 	}
 
 	internal static unsafe EventInfo* AllocateEvents(EventInfoAllocator* t, uint _Count)
