@@ -226,11 +226,11 @@ internal partial class ConnectorInterop
 
 	[DebuggerStepThrough]
 	[SecurityCritical]
-	internal static unsafe DataProviderRoot* AssignDataProviderRoot(DataProviderRoot* x_r, RenviliaApplicationDataProvider t)
+	internal static unsafe DataProviderRoot* AssignDataProviderRoot(DataProviderRoot* t, RenviliaApplicationDataProvider provider)
 	{
-		GCHandle handle = GCHandle.FromIntPtr(new IntPtr(x_r->_handle));
-		handle.Target = t;
-		return x_r;
+		GCHandle handle = GCHandle.FromIntPtr(new IntPtr(t->_handle));
+		handle.Target = provider;
+		return t;
 	}
 
 	[DebuggerStepThrough]
@@ -253,11 +253,11 @@ internal partial class ConnectorInterop
 
 	[SecurityCritical]
 	[DebuggerStepThrough]
-	internal static unsafe ConnectorFacadeRoot* AssignConnectorFacadeRoot(ConnectorFacadeRoot* x_r, Renvilia.Ksc.Integration.RenviliaConnectorFacade t)
+	internal static unsafe ConnectorFacadeRoot* AssignConnectorFacadeRoot(ConnectorFacadeRoot* t, Renvilia.Ksc.Integration.RenviliaConnectorFacade facade)
 	{
-		GCHandle handle = GCHandle.FromIntPtr(new IntPtr(x_r->_handle));
-		handle.Target = t;
-		return x_r;
+		GCHandle handle = GCHandle.FromIntPtr(new IntPtr(t->_handle));
+		handle.Target = facade;
+		return t;
 	}
 
 	[SecuritySafeCritical]
@@ -271,11 +271,11 @@ internal partial class ConnectorInterop
 
 	[SecurityCritical]
 	[DebuggerStepThrough]
-	internal static unsafe PropertiesBuilderRoot* AssignPropertiesBuilderRoot(PropertiesBuilderRoot* x_r, CommonApplicationPropertiesBuilder t)
+	internal static unsafe PropertiesBuilderRoot* AssignPropertiesBuilderRoot(PropertiesBuilderRoot* t, CommonApplicationPropertiesBuilder builder)
 	{
-		GCHandle handle = GCHandle.FromIntPtr(new IntPtr(x_r->_handle));
-		handle.Target = t;
-		return x_r;
+		GCHandle handle = GCHandle.FromIntPtr(new IntPtr(t->_handle));
+		handle.Target = builder;
+		return t;
 	}
 
 	[SecuritySafeCritical]
