@@ -387,17 +387,17 @@ internal partial class ConnectorInterop
 
 	internal static unsafe string ToManagedString(WideString* str)
 	{
-		ushort* t;
+		ushort* chars;
 		if(str->_Myres < 8u)
 		{
-			t = str->_Bx._Buf;
+			chars = str->_Bx._Buf;
 		}
 		else
 		{
-			t = str->_Bx._Ptr;
+			chars = str->_Bx._Ptr;
 		}
 
-		return InteropConvert(t);
+		return InteropConvert(chars);
 	}
 
 	internal static unsafe uint CalculateEventGrowth(EventInfoVector* t, uint _Newsize)
